@@ -1,0 +1,33 @@
+namespace IxraLix.Protocol;
+
+public enum MessageType : byte
+{
+    None = 0,
+    Hello = 1,
+    AuthChallenge = 2,
+    AuthResponse = 3,
+    SessionOffer = 4,
+    SessionAccept = 5,
+    SessionReject = 6,
+    VideoConfig = 7,
+    VideoFrame = 8,
+    KeyFrameRequest = 9,
+    InputEvent = 10,
+    ClipboardUpdate = 11,
+    FileOffer = 12,
+    FileChunk = 13,
+    FileAck = 14,
+    AudioFrame = 15,
+    MonitorList = 16,
+    MonitorSelect = 17,
+    Ping = 18,
+    Pong = 19,
+    Disconnect = 20,
+    Error = 21,
+    SecurityAction = 22,
+    FileListRequest = 23,
+    FileListResponse = 24,
+    FileDownloadRequest = 25,
+    FileActionRequest = 26,
+    FileActionResponse = 27,
+}
