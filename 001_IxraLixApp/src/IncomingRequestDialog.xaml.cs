@@ -83,8 +83,8 @@ namespace IxraLix.App
             _timer.Stop();
             IsAccepted = true;
 
-            Permissions p = Permissions.ViewScreen;
-            if (ChkAllowInput.IsChecked == true) p |= Permissions.MouseKeyboard;
+            Permissions p = Permissions.ViewOnly;
+            if (ChkAllowInput.IsChecked == true) p |= Permissions.Input;
             if (ChkAllowClipboard.IsChecked == true) p |= Permissions.Clipboard;
             if (ChkAllowFileTransfer.IsChecked == true) p |= Permissions.FileTransfer;
 

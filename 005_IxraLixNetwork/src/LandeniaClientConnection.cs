@@ -163,7 +163,7 @@ public class LandeniaClientConnection : IDisposable
         var (_, _, reason) = MessageSerializer.ParseSessionDecision(decisionFrame.Payload);
         throw new Exception("Bağlantı isteği reddedildi: " + reason);
       }
-      else if (decisionFrame.Type != MessageType.SessionConfirm)
+      else if (decisionFrame.Type != MessageType.SessionAccept)
       {
         throw new Exception($"Beklenmeyen sunucu yanıtı: {decisionFrame.Type}");
       }

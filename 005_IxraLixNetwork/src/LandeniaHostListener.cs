@@ -181,7 +181,7 @@ namespace IxraLix.Network
                 peerName = remoteName;
 
                 var reqFrame = await channel.ReceiveFrameAsync(token).ConfigureAwait(false);
-                if (reqFrame == null || reqFrame.Type != MessageType.SessionRequest || reqFrame.Payload.Length < 2) return;
+                if (reqFrame == null || reqFrame.Type != MessageType.SessionOffer || reqFrame.Payload.Length < 2) return;
 
                 using var reader = new BinaryReader(new MemoryStream(reqFrame.Payload));
                 string reqName = reader.ReadString();
@@ -215,10 +215,10 @@ namespace IxraLix.Network
                     if (settings.EnableUnattendedAccess && !string.IsNullOrEmpty(settings.UnattendedPasswordHash) && PasswordHasher.VerifyPassword(providedPin, settings.UnattendedPasswordHash))
                     {
                         args.Approved = true;
-                        Permissions unattendedPerms = Permissions.ViewScreen | Permissions.AudioRead;
+                        Permissions unattendedPerms = Permissions.ViewOnly | Permissions.Audio;
                         // Fare veya klavye izni açıksa giriş kontrolünü aktif et
-                        if (settings.AllowMouse || settings.AllowKeyboard) unattendedPerms |= Permissions.InputControl;
-                        if (settings.AllowClipboard) unattendedPerms |= Permissions.ClipboardWrite;
+                        if (settings.AllowMouse || settings.AllowKeyboard) unattendedPerms |= Permissions.Input;
+                        if (settings.AllowClipboard) unattendedPerms |= Permissions.Clipboard;
                         if (settings.AllowFileTransfer) unattendedPerms |= Permissions.FileTransfer;
                         args.GrantedPermissions = unattendedPerms;
 
@@ -294,7 +294,7 @@ namespace IxraLix.Network
 
                 AudioCaptureService audioCapture = null;
                 int pendingAudioFrames = 0;
-                if (args.GrantedPermissions.HasFlag(Permissions.AudioRead) || settings.AllowAudio)
+                if (args.GrantedPermissions.HasFlag(Permissions.Audio) || settings.AllowAudio)
                 {
                     audioCapture = new AudioCaptureService();
                     audioCapture.StatusChanged += (_, msg) => StatusMessage?.Invoke(this, "[Ses] " + msg);
@@ -373,14 +373,14 @@ namespace IxraLix.Network
                                 break;
 
                             case MessageType.InputEvent:
-                                if (args.GrantedPermissions.HasFlag(Permissions.InputControl))
+                                if (args.GrantedPermissions.HasFlag(Permissions.Input))
                                 {
                                     ProcessInputFrame(frame.Payload);
                                 }
                                 break;
 
                             case MessageType.ClipboardUpdate:
-                                if (args.GrantedPermissions.HasFlag(Permissions.ClipboardWrite) && settings.AllowClipboard)
+                                if (args.GrantedPermissions.HasFlag(Permissions.Clipboard) && settings.AllowClipboard)
                                 {
                                     string receivedText = MessageSerializer.ParseClipboardUpdate(frame.Payload);
                                     ClipboardTextReceived?.Invoke(receivedText);
@@ -420,7 +420,7 @@ namespace IxraLix.Network
                                 break;
 
                             case MessageType.SecurityAction:
-                                if (args.GrantedPermissions.HasFlag(Permissions.InputControl))
+                                if (args.GrantedPermissions.HasFlag(Permissions.Input))
                                 {
                                     var secAction = MessageSerializer.ParseSecurityAction(frame.Payload);
                                     HandleSecurityAction(secAction);
@@ -525,14 +525,14 @@ namespace IxraLix.Network
                         catch { }
                     }
                     break;
-                case SecurityActionType.LockComputer:
+                case SecurityActionType.LockWorkStation:
                     NativeMethods.LockWorkStation();
                     break;
-                case SecurityActionType.BlockLocalInput:
+                case SecurityActionType.BlockRemoteInput:
                     NativeMethods.BlockInput(true);
                     StatusMessage?.Invoke(this, "Karşı tarafın fiziksel fare ve klavyesi kilitlendi.");
                     break;
-                case SecurityActionType.UnblockLocalInput:
+                case SecurityActionType.UnblockRemoteInput:
                     NativeMethods.BlockInput(false);
                     StatusMessage?.Invoke(this, "Karşı tarafın fiziksel fare ve klavye kilidi açıldı.");
                     break;
