@@ -221,7 +221,7 @@ public class LandeniaClientConnection : IDisposable
               });
             }
             break;
-          case MessageType.Ping:
+          case MessageType.Pong:
             {
               var timestamp = MessageSerializer.ParseTimestamp(frame.Payload);
               var ping = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - timestamp;

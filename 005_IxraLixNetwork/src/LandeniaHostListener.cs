@@ -883,6 +883,9 @@ namespace IxraLix.Network
                     }
                 }
 
+                if (fileSize == 0)
+                    await channel.SendFrameAsync(MessageSerializer.CreateFileChunk(transferId, 0, Array.Empty<byte>(), true), ct).ConfigureAwait(false);
+
                 StatusMessage?.Invoke(this, $"Dosya istemciye başarıyla gönderildi: {fileName} ({fileSize} bayt)");
             }
             catch (Exception ex)
