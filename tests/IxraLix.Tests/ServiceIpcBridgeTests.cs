@@ -13,6 +13,7 @@ public class ServiceIpcBridgeTests
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var loop = ServiceIpcBridge.RunServerLoopAsync(() => "123 456 789 | Listening: 6565 (Port)", () => reloads++, () => shutdown.TrySetResult(), cts.Token, pipe);
 
+        Assert.Equal("PONG", await ServiceIpcBridge.SendCommandAsync("PING", 5000, pipe)); // the server is up (a cold start can pass 500 ms)
         Assert.True(await ServiceIpcBridge.IsSessionHostActiveAsync(pipe));
         Assert.Equal("123 456 789 | Listening: 6565 (Port)", await ServiceIpcBridge.SendCommandAsync("status", 2000, pipe));
         Assert.True(await ServiceIpcBridge.NotifyReloadSettingsAsync(pipe));

@@ -281,6 +281,7 @@ public class SessionTests : IDisposable
         var client = await ConnectAsync();
         var viewerSide = new TaskCompletionSource<string>();
         client.Disconnected += (_, reason) => viewerSide.TrySetResult(reason);
+        await client.GetRemoteDirectoryAsync(_dir); // the session is running on both sides
 
         client.Disconnect();
 
