@@ -54,6 +54,7 @@ public class SettingsServiceTests : IDisposable
         var defaults = new AppSettings();
         Assert.Equal((defaults.ListenPort, defaults.SignalingServerUrl, defaults.UnattendedPasswordPlain), (loaded.ListenPort, loaded.SignalingServerUrl, loaded.UnattendedPasswordPlain));
         Assert.Equal(defaults.ListenPort, SettingsService.LoadSettingsFromPath(SettingsPath).ListenPort);
+        Assert.Equal("{ bozuk", File.ReadAllText(SettingsPath));
     }
 }
 
@@ -83,7 +84,7 @@ public class AddressBookServiceTests
     }
 
     [Fact]
-    public void PlainPasswordInTheFileIsMigrated()
+    public void PlainPasswordInTheFileIsMigratedAndAnUnreadableFileIsKept()
     {
         string dir = TestSupport.NewTempDir();
         string path = Path.Combine(dir, "address_book.json");
@@ -93,6 +94,10 @@ public class AddressBookServiceTests
         var atRest = JsonSerializer.Deserialize<List<AddressBookEntry>>(File.ReadAllText(path))!;
         Assert.True(DpapiProtector.IsProtected(atRest[0].Password));
         Assert.Equal("duz-sifre", AddressBookService.LoadFromPath(path)[0].Password);
+
+        File.WriteAllText(path, "[ bozuk");
+        Assert.ThrowsAny<JsonException>(() => AddressBookService.LoadFromPath(path));
+        Assert.Equal("[ bozuk", File.ReadAllText(path));
         Directory.Delete(dir, true);
     }
 }
@@ -100,7 +105,7 @@ public class AddressBookServiceTests
 public class BlockedDevicesServiceTests
 {
     [Fact]
-    public void BlockIsBlockedAndUnblock()
+    public void BlockIsBlockedAndUnblockAndAnUnreadableListIsKept()
     {
         BlockedDevicesService.BlockDevice("555 666 777", "Yabancı PC");
 
@@ -113,6 +118,23 @@ public class BlockedDevicesServiceTests
 
         BlockedDevicesService.UnblockDevice("555 666 777");
         Assert.False(BlockedDevicesService.IsBlocked("555666777"));
+
+        // An unreadable list is not taken for an empty one and saved over.
+        string path = AppPaths.BlockedDevicesFilePath;
+        var cache = typeof(BlockedDevicesService).GetField("_cachedEntries", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        string saved = File.ReadAllText(path);
+        File.WriteAllText(path, "[ bozuk");
+        cache.SetValue(null, null); // as at a start: nothing read yet
+        try
+        {
+            Assert.ThrowsAny<JsonException>(() => BlockedDevicesService.BlockDevice("123456789"));
+            Assert.Equal("[ bozuk", File.ReadAllText(path));
+        }
+        finally
+        {
+            File.WriteAllText(path, saved);
+            cache.SetValue(null, null);
+        }
     }
 }
 

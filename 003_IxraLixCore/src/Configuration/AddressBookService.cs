@@ -66,7 +66,11 @@ namespace IxraLix.Core.Configuration
                         }
                     }
                 }
-                catch { }
+                catch
+                {
+                    // Okunamayan defter boş sayılmaz: boş liste önbelleğe alınıp kaydedilirse kayıtlar silinir
+                    if (File.Exists(path)) throw;
+                }
 
                 var empty = new List<AddressBookEntry>();
                 if (useCache)
@@ -153,7 +157,7 @@ namespace IxraLix.Core.Configuration
                 entries.Insert(0, new AddressBookEntry
                 {
                     DeviceId = cleanId,
-                    Alias = !string.IsNullOrEmpty(alias) ? alias : "Cihaz-" + cleanId.Substring(cleanId.Length - 3),
+                    Alias = !string.IsNullOrEmpty(alias) ? alias : "Cihaz-" + cleanId.Substring(Math.Max(0, cleanId.Length - 3)),
                     Password = password ?? "",
                     Notes = notes,
                     LastConnected = DateTime.Now.ToString("yyyy-MM-dd HH:mm")

@@ -38,7 +38,11 @@ namespace IxraLix.Core.Configuration
                         }
                     }
                 }
-                catch { }
+                catch
+                {
+                    // An unreadable list is not an empty one: caching and saving an empty list would erase it
+                    if (File.Exists(path)) throw;
+                }
 
                 _cachedEntries = new List<BlockedDeviceEntry>();
                 return _cachedEntries.ToList();
@@ -85,7 +89,7 @@ namespace IxraLix.Core.Configuration
                 entries.Insert(0, new BlockedDeviceEntry
                 {
                     DeviceId = clean,
-                    DeviceName = !string.IsNullOrEmpty(deviceName) ? deviceName : "Cihaz-" + clean[^3..],
+                    DeviceName = !string.IsNullOrEmpty(deviceName) ? deviceName : "Cihaz-" + clean[^Math.Min(3, clean.Length)..],
                     BlockedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm")
                 });
             }

@@ -131,7 +131,21 @@ namespace IxraLix.Core.Configuration
 
             var defaultSettings = new AppSettings();
             IxraLix.Core.Localization.LocalizationManager.InitializeLanguage(defaultSettings.Language);
-            SaveSettingsToPath(defaultSettings, path, updateCurrent);
+            if (File.Exists(path))
+            {
+                // An unreadable file is left as it is: the defaults are used, not saved over it
+                if (updateCurrent)
+                {
+                    lock (_lock)
+                    {
+                        _current = defaultSettings;
+                    }
+                }
+            }
+            else
+            {
+                SaveSettingsToPath(defaultSettings, path, updateCurrent);
+            }
             return defaultSettings;
         }
 
