@@ -35,7 +35,10 @@ namespace IxraLix.Security
             identity.NetworkMacAddress = GetPrimaryNetworkMac();
             identity.HardwareFingerprint = ComputeHardwareFingerprint(identity.NetworkMacAddress);
 
-            string sourceToRead = File.Exists(globalIdFile) ? globalIdFile : (File.Exists(idFile) ? idFile : globalIdFile);
+            // The newer of the two files, the per-user one on a tie: a machine-wide file that could not be
+            // rewritten is stale (a missing file dates from 1601)
+            string sourceToRead = File.GetLastWriteTimeUtc(globalIdFile) > File.GetLastWriteTimeUtc(idFile) ? globalIdFile : idFile;
+            bool readFailed = false;
 
             try
             {
@@ -93,7 +96,8 @@ namespace IxraLix.Security
             catch
             {
                 // Unreadable identity file: continue with the derivation
-                // deterministic to the current hardware.
+                // deterministic to the current hardware, and keep the file as it is.
+                readFailed = true;
             }
 
             // Generate strict deterministic fallback bound to current device hardware identity
@@ -101,7 +105,8 @@ namespace IxraLix.Security
             identity.RawBackupDeviceId = DeriveFallbackBackupIdFromHwid(identity.HardwareFingerprint);
             
             // Save bound calculated id and hwid for self-healing validation
-            SaveId(identity.RawDeviceId, identity.RawBackupDeviceId, identity.HardwareFingerprint);
+            if (!readFailed)
+                SaveId(identity.RawDeviceId, identity.RawBackupDeviceId, identity.HardwareFingerprint);
 
             return identity;
         }

@@ -122,6 +122,11 @@ public class DeviceIdentityTests
 
             var reloaded = DeviceIdentity.LoadOrGenerate();
             Assert.Equal(("987654321", "111222333444", identity.HardwareFingerprint), (reloaded.RawDeviceId, reloaded.RawBackupDeviceId, reloaded.HardwareFingerprint));
+
+            // A machine-wide file that can't be written (here: held by another program) is not read back over the newer one.
+            using (new FileStream(AppPaths.GlobalIdentityFilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+                identity.SetServerAssignedId("876543219");
+            Assert.Equal("876543219", DeviceIdentity.LoadOrGenerate().RawDeviceId);
         }
         finally
         {
