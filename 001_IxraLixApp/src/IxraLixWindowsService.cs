@@ -75,6 +75,9 @@ namespace IxraLix.App
                                     _activeWorkerSessionId = activeSessionId;
                                 }
                                 LogService($"Oturum {activeSessionId} içinde '--session-host' başlatıldı (PID: {p?.Id}).");
+                                // Servis bu başlatma sürerken durdurulduysa OnStop çalışanı görmemiş olabilir: burada durdurulur
+                                if (token.IsCancellationRequested)
+                                    await StopWorkerAsync().ConfigureAwait(false);
                             }
                             else
                             {
