@@ -75,7 +75,16 @@ public class LandeniaClientConnection : IDisposable
 
     // TCP Bağlantısı
     _tcpClient = new System.Net.Sockets.TcpClient();
-    await _tcpClient.ConnectAsync(host, port, ct).ConfigureAwait(false);
+    try
+    {
+      await _tcpClient.ConnectAsync(host, port, ct).ConfigureAwait(false);
+    }
+    catch
+    {
+      _tcpClient.Dispose();
+      _tcpClient = null;
+      throw;
+    }
 
     // TLS doğrulama adımı: parmak izi sabitleme (TOFU / Certificate Pinning)
     System.IO.Stream networkStream = _tcpClient.GetStream();
@@ -178,6 +187,17 @@ public class LandeniaClientConnection : IDisposable
       GrantedPermissions = perms;
       _isConnected = true;
     }
+    catch
+    {
+      // Reddedilen veya yarım kalan el sıkışması: Disconnect bağlı olmayan oturumu kapatmadığı için burada kapatılır
+      _channel.Dispose();
+      _tcpClient?.Dispose();
+      _cts.Dispose();
+      _channel = null;
+      _tcpClient = null;
+      _cts = null;
+      throw;
+    }
     finally
     {
       pendingTofuCert?.Dispose();
@@ -200,9 +220,9 @@ public class LandeniaClientConnection : IDisposable
   {
     try
     {
-      while (!token.IsCancellationRequested && _channel != null)
+      while (!token.IsCancellationRequested && _channel is { } channel)
       {
-        var frame = await _channel.ReceiveFrameAsync(token).ConfigureAwait(false);
+        var frame = await channel.ReceiveFrameAsync(token).ConfigureAwait(false);
         if (frame == null)
           break;
 
@@ -275,11 +295,13 @@ public class LandeniaClientConnection : IDisposable
                     System.IO.Directory.CreateDirectory(destDir);
                   }
                   _activeDownloadTempPath = _activeDownloadFinalPath + ".part";
+                  _activeDownloadStream?.Dispose();
                   _activeDownloadStream = new System.IO.FileStream(_activeDownloadTempPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
                 }
-                catch
+                catch (Exception ex)
                 {
-                  // Yazma yolu açılamazsa akışın geri kalanını yutmak için null bırakılır
+                  // Yazma yolu açılamazsa indirme bu hatayla biter; akışın geri kalanı null akışa düşüp yutulur
+                  _downloadDoneTcs?.TrySetException(ex);
                 }
               }
             }
@@ -304,6 +326,7 @@ public class LandeniaClientConnection : IDisposable
                   {
                     System.IO.File.Move(_activeDownloadTempPath, _activeDownloadFinalPath, true);
                   }
+                  _activeDownloadFinalPath = null;
                   _downloadDoneTcs?.TrySetResult(true);
                 }
               }
@@ -319,7 +342,8 @@ public class LandeniaClientConnection : IDisposable
             }
             break;
           case MessageType.Disconnect:
-            return;
+            Disconnect();
+            break;
         }
       }
     }
@@ -329,10 +353,17 @@ public class LandeniaClientConnection : IDisposable
     }
     catch (Exception ex)
     {
+      Disconnect();
       Disconnected?.Invoke(this, ex.Message);
       return;
     }
+    finally
+    {
+      _activeDownloadStream?.Dispose();
+      _activeDownloadStream = null;
+    }
 
+    Disconnect();
     Disconnected?.Invoke(this, "Bağlantı kapandı.");
   }
 
@@ -495,6 +526,7 @@ public class LandeniaClientConnection : IDisposable
 
       onProgress?.Invoke(sent, totalBytes);
     }
+    ct.ThrowIfCancellationRequested();
 
     // Transfer log kaydı
     _signaling.LogFileTransferAsync(_myDeviceId, _myDeviceName, _targetDeviceId, "", fileName, totalBytes, "tamamlandi");
@@ -604,6 +636,7 @@ public class LandeniaClientConnection : IDisposable
 
       onProgress?.Invoke(sent, totalBytes);
     }
+    ct.ThrowIfCancellationRequested();
 
     _signaling.LogFileTransferAsync(_myDeviceId, _myDeviceName, _targetDeviceId, "", fileName, totalBytes, "tamamlandi");
   }
@@ -655,6 +688,7 @@ public class LandeniaClientConnection : IDisposable
         _sessionId = null;
       }
       _cts?.Cancel();
+      _downloadDoneTcs?.TrySetException(new IOException("Bağlantı kapandı."));
       try
       {
         _channel?.SendFrameAsync(new ProtocolFrame { Type = MessageType.Disconnect, Channel = ProtocolChannel.Control }).Wait(500);

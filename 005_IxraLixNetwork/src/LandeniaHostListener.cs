@@ -28,6 +28,7 @@ namespace IxraLix.Network
         private readonly DesktopCaptureService _captureService;
         private readonly InputInjector _inputInjector;
         private bool _isRunning;
+        private int _activeSessions;
 
         public int Port { get; private set; } = 6565;
         public bool IsListening => _isRunning;
@@ -44,6 +45,7 @@ namespace IxraLix.Network
         private static readonly ConcurrentDictionary<string, PinFailureRecord> _failedPinAttempts = new ConcurrentDictionary<string, PinFailureRecord>();
         private static readonly TimeSpan PinLockoutDuration = TimeSpan.FromMinutes(5);
         private static readonly TimeSpan PinFailureWindow = TimeSpan.FromMinutes(15);
+        private static readonly SemaphoreSlim PinCheckGate = new SemaphoreSlim(1, 1);
 
         private sealed record PinFailureRecord(int FailCount, DateTime LockedUntilUtc, DateTime LastAttemptUtc);
 
@@ -63,7 +65,7 @@ namespace IxraLix.Network
                 _cts = new CancellationTokenSource();
                 _listener = new TcpListener(IPAddress.Any, port);
                 
-                _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 
                 _listener.Start();
                 _isRunning = true;
@@ -212,7 +214,10 @@ namespace IxraLix.Network
                 // Katılımsız Erişim Kimlik Doğrulaması
                 if (!string.IsNullOrEmpty(providedPin))
                 {
-                    if (settings.EnableUnattendedAccess && !string.IsNullOrEmpty(settings.UnattendedPasswordHash) && PasswordHasher.VerifyPassword(providedPin, settings.UnattendedPasswordHash))
+                    // Bir seferde tek şifre denetimi: aynı adresten paralel denemeler birbirinin kaydından sayar ve kilidi görür
+                    await PinCheckGate.WaitAsync(token).ConfigureAwait(false);
+                    bool lockedOut = _failedPinAttempts.TryGetValue(clientIp, out var lockRec) && lockRec.LockedUntilUtc > DateTime.UtcNow;
+                    if (!lockedOut && settings.EnableUnattendedAccess && !string.IsNullOrEmpty(settings.UnattendedPasswordHash) && PasswordHasher.VerifyPassword(providedPin, settings.UnattendedPasswordHash))
                     {
                         args.Approved = true;
                         Permissions unattendedPerms = Permissions.ViewOnly | Permissions.Audio;
@@ -227,6 +232,7 @@ namespace IxraLix.Network
                         {
                             _failedPinAttempts.TryRemove(clientIp, out _);
                         }
+                        PinCheckGate.Release();
 
                         StatusMessage?.Invoke(this, $"Katılımsız şifre doğrulandı: {remoteName} ({remoteEp}) bağlandı.");
                     }
@@ -250,6 +256,7 @@ namespace IxraLix.Network
                             }
                             _failedPinAttempts[clientIp] = new PinFailureRecord(failCount, lockUntil, attemptTimeUtc);
                         }
+                        PinCheckGate.Release();
 
                         StatusMessage?.Invoke(this, $"[Güvenlik Uyarısı] {clientIp} hatalı şifre girdi! (Hatalı deneme: {failCount}/3)");
                         await Task.Delay(2000, token).ConfigureAwait(false);
@@ -294,7 +301,7 @@ namespace IxraLix.Network
 
                 AudioCaptureService audioCapture = null;
                 int pendingAudioFrames = 0;
-                if (args.GrantedPermissions.HasFlag(Permissions.Audio) || settings.AllowAudio)
+                if (args.GrantedPermissions.HasFlag(Permissions.Audio) && settings.AllowAudio)
                 {
                     audioCapture = new AudioCaptureService();
                     audioCapture.StatusChanged += (_, msg) => StatusMessage?.Invoke(this, "[Ses] " + msg);
@@ -348,6 +355,7 @@ namespace IxraLix.Network
                 };
 
                 _captureService.FrameCaptured += captureHandler;
+                Interlocked.Increment(ref _activeSessions);
                 _captureService.Start(settings.TargetFps, settings.JpegQuality);
 
                 try
@@ -437,8 +445,9 @@ namespace IxraLix.Network
                     audioCapture?.Stop();
                     audioCapture?.Dispose();
                     _captureService.FrameCaptured -= captureHandler;
-                    _captureService.Stop();
+                    if (Interlocked.Decrement(ref _activeSessions) == 0) _captureService.Stop();
                     _inputInjector.ReleaseAllKeys();
+                    NativeMethods.BlockInput(false);
                 }
             }
             catch (Exception ex)

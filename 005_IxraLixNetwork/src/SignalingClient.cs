@@ -186,6 +186,10 @@ public class SignalingClient
                     }
                 }
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
             catch { }
         }
 

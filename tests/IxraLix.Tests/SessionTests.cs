@@ -236,6 +236,8 @@ public class SessionTests : IDisposable
         Assert.Empty(File.ReadAllBytes(Path.Combine(local, "bos.bin")));
         var notFound = await Assert.ThrowsAnyAsync<Exception>(() => client.DownloadFileFromRemoteAsync(Path.Combine(remote, "yok.bin"), local));
         Assert.Equal("Dosya bulunamadı.", notFound.Message);
+        // A local folder that can't be made (a file stands in its path) ends the download with that error.
+        await Assert.ThrowsAnyAsync<IOException>(() => client.DownloadFileFromRemoteAsync(uploaded, Path.Combine(source, "alt")).WaitAsync(TimeSpan.FromSeconds(10)));
 
         Assert.True((await client.SendFileActionAsync(FileActionType.CreateDirectory, remote, "yeni")).Success);
         Assert.True(Directory.Exists(Path.Combine(remote, "yeni")));
@@ -286,6 +288,17 @@ public class SessionTests : IDisposable
         client.Disconnect();
 
         Assert.StartsWith("127.0.0.1:", await Wait(hostSide));
+        await Wait(viewerSide);
+        Assert.False(client.IsConnected);
+
+        // The host going away in the middle of a download ends the download and the viewer's session.
+        string big = Path.Combine(_dir, "buyuk.bin");
+        File.WriteAllBytes(big, new byte[32 << 20]);
+        client = await ConnectAsync();
+        viewerSide = new TaskCompletionSource<string>();
+        client.Disconnected += (_, reason) => viewerSide.TrySetResult(reason);
+        var download = client.DownloadFileFromRemoteAsync(big, Path.Combine(_dir, "yerel"), (_, _) => Task.Run(_listener.Stop).Wait());
+        await Assert.ThrowsAsync<IOException>(() => download.WaitAsync(TimeSpan.FromSeconds(10)));
         await Wait(viewerSide);
         Assert.False(client.IsConnected);
     }
