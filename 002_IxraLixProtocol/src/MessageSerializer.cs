@@ -13,7 +13,7 @@ public static class MessageSerializer
     public const int MaxFileListItems = 200_000;
     public const int MaxMonitorCount = 256;
 
-    private static byte[] ReadBoundedBytes(BinaryReader r, MemoryStream ms, int maxAllowedBytes = 50 * 1024 * 1024)
+    private static byte[] ReadBoundedBytes(BinaryReader r, MemoryStream ms, int maxAllowedBytes = ProtocolFrame.MaxPayloadSize)
     {
         if (ms.Length - ms.Position < 4)
         {
@@ -172,7 +172,7 @@ public static class MessageSerializer
         }
         uint idx = br.ReadUInt32();
         bool key = br.ReadBoolean();
-        byte[] data = ReadBoundedBytes(br, ms, 50 * 1024 * 1024);
+        byte[] data = ReadBoundedBytes(br, ms, ProtocolFrame.MaxPayloadSize);
         return (width, height, idx, key, data);
     }
 
@@ -350,7 +350,7 @@ public static class MessageSerializer
             throw new InvalidDataException($"Invalid negative file chunk offset: {offset}.");
         }
         bool isLast = br.ReadBoolean();
-        byte[] data = ReadBoundedBytes(br, ms, 50 * 1024 * 1024);
+        byte[] data = ReadBoundedBytes(br, ms, ProtocolFrame.MaxPayloadSize);
         return (transferId, offset, isLast, data);
     }
 

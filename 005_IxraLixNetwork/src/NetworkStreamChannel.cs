@@ -13,7 +13,7 @@ namespace IxraLix.Network;
 public class NetworkStreamChannel : IDisposable
 {
     private const int HeaderSize = 11;
-    private const int MaxPayloadLength = 52428800;
+    private const int MaxPayloadLength = ProtocolFrame.MaxPayloadSize;
 
     private readonly Stream _stream;
     private bool _isDisposed = false;
