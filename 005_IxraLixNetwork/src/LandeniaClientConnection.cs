@@ -262,7 +262,7 @@ public class LandeniaClientConnection : IDisposable
             break;
           case MessageType.AudioFrame:
             {
-              var (timestamp, sampleRate, data) = MessageSerializer.ParseAudioFrame(frame.Payload);
+              var (sampleRate, channels, data) = MessageSerializer.ParseAudioFrame(frame.Payload);
               AudioFrameReceived?.Invoke(this, data);
             }
             break;

@@ -186,7 +186,7 @@ namespace IxraLix.Network
                 if (reqFrame == null || reqFrame.Type != MessageType.SessionOffer || reqFrame.Payload.Length < 2) return;
 
                 using var reader = new BinaryReader(new MemoryStream(reqFrame.Payload));
-                string reqName = reader.ReadString();
+                string targetDeviceId = reader.ReadString();
                 string providedPin = reader.ReadString();
 
                 var args = new IncomingConnectionEventArgs
@@ -291,10 +291,10 @@ namespace IxraLix.Network
                 try
                 {
                     var monitors = MonitorManager.GetMonitors();
-                    string[] monTupleList = new string[monitors.Count];
+                    string[] monitorNames = new string[monitors.Count];
                     for (int mi = 0; mi < monitors.Count; mi++)
-                        monTupleList[mi] = monitors[mi].ToString();
-                    var monListFrame = MessageSerializer.CreateMonitorList(monTupleList);
+                        monitorNames[mi] = monitors[mi].ToString();
+                    var monListFrame = MessageSerializer.CreateMonitorList(monitorNames);
                     await channel.SendFrameAsync(monListFrame, token).ConfigureAwait(false);
                 }
                 catch { }
@@ -559,8 +559,8 @@ namespace IxraLix.Network
                 if (!RemotePathGuard.TryValidateUploadTarget(targetDir, fileName, out var targetPath, out var safeFileName, out var denyReason))
                 {
                     StatusMessage?.Invoke(this, $"[Güvenlik Kalkanı] Dosya yükleme reddedildi ({fileName} -> {targetDir}): {denyReason}");
-                    var denyAckArgs = MessageSerializer.CreateFileAck(transferId, 0, false, denyReason!);
-                    await channel.SendFrameAsync(denyAckArgs, ct).ConfigureAwait(false);
+                    var denyAck = MessageSerializer.CreateFileAck(transferId, 0, false, denyReason!);
+                    await channel.SendFrameAsync(denyAck, ct).ConfigureAwait(false);
                     return;
                 }
 
@@ -569,8 +569,8 @@ namespace IxraLix.Network
                 {
                     if (!Directory.Exists(targetPath))
                     {
-                        var errAckArgs = MessageSerializer.CreateFileAck(transferId, 0, false, "Hedef klasör bulunamadı.");
-                        await channel.SendFrameAsync(errAckArgs, ct).ConfigureAwait(false);
+                        var dirErr = MessageSerializer.CreateFileAck(transferId, 0, false, "Hedef klasör bulunamadı.");
+                        await channel.SendFrameAsync(dirErr, ct).ConfigureAwait(false);
                         return;
                     }
                 }
@@ -614,8 +614,7 @@ namespace IxraLix.Network
                 int uniqueCounter = 1;
                 while (File.Exists(uniqueFilePath))
                 {
-                    string currentDir = targetPath;
-                    uniqueFilePath = Path.Combine(currentDir, $"{nameWithoutExt} ({uniqueCounter}){ext}");
+                    uniqueFilePath = Path.Combine(targetPath, $"{nameWithoutExt} ({uniqueCounter}){ext}");
                     uniqueCounter++;
                 }
 
@@ -935,19 +934,19 @@ namespace IxraLix.Network
                         if (Directory.Exists(delPath!))
                         {
                             Directory.Delete(delPath!, true);
-                            var respD1 = MessageSerializer.CreateFileActionResponse(true, "Klasör başarıyla silindi.");
-                            await channel.SendFrameAsync(respD1, ct).ConfigureAwait(false);
+                            var respDelDir = MessageSerializer.CreateFileActionResponse(true, "Klasör başarıyla silindi.");
+                            await channel.SendFrameAsync(respDelDir, ct).ConfigureAwait(false);
                         }
                         else if (File.Exists(delPath!))
                         {
                             File.Delete(delPath!);
-                            var respD2 = MessageSerializer.CreateFileActionResponse(true, "Dosya başarıyla silindi.");
-                            await channel.SendFrameAsync(respD2, ct).ConfigureAwait(false);
+                            var respDelFile = MessageSerializer.CreateFileActionResponse(true, "Dosya başarıyla silindi.");
+                            await channel.SendFrameAsync(respDelFile, ct).ConfigureAwait(false);
                         }
                         else
                         {
-                            var respD3 = MessageSerializer.CreateFileActionResponse(false, "Öğe bulunamadı.");
-                            await channel.SendFrameAsync(respD3, ct).ConfigureAwait(false);
+                            var respDelMissing = MessageSerializer.CreateFileActionResponse(false, "Öğe bulunamadı.");
+                            await channel.SendFrameAsync(respDelMissing, ct).ConfigureAwait(false);
                         }
                         break;
 
@@ -963,19 +962,19 @@ namespace IxraLix.Network
                         if (File.Exists(oldPath!))
                         {
                             File.Move(oldPath!, newPath!, false);
-                            var respR1 = MessageSerializer.CreateFileActionResponse(true, "Dosya yeniden adlandırıldı.");
-                            await channel.SendFrameAsync(respR1, ct).ConfigureAwait(false);
+                            var respRenFile = MessageSerializer.CreateFileActionResponse(true, "Dosya yeniden adlandırıldı.");
+                            await channel.SendFrameAsync(respRenFile, ct).ConfigureAwait(false);
                         }
                         else if (Directory.Exists(oldPath!))
                         {
                             Directory.Move(oldPath!, newPath!);
-                            var respR2 = MessageSerializer.CreateFileActionResponse(true, "Klasör yeniden adlandırıldı.");
-                            await channel.SendFrameAsync(respR2, ct).ConfigureAwait(false);
+                            var respRenDir = MessageSerializer.CreateFileActionResponse(true, "Klasör yeniden adlandırıldı.");
+                            await channel.SendFrameAsync(respRenDir, ct).ConfigureAwait(false);
                         }
                         else
                         {
-                            var respR3 = MessageSerializer.CreateFileActionResponse(false, "Öğe bulunamadı.");
-                            await channel.SendFrameAsync(respR3, ct).ConfigureAwait(false);
+                            var respRenMissing = MessageSerializer.CreateFileActionResponse(false, "Öğe bulunamadı.");
+                            await channel.SendFrameAsync(respRenMissing, ct).ConfigureAwait(false);
                         }
                         break;
                 }

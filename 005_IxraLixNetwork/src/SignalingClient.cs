@@ -158,8 +158,8 @@ public class SignalingClient
                     {
                         var assignedId = root.GetProperty("device_id").GetString() ?? "";
                         var assignedYedekId = "";
-                        if (root.TryGetProperty("yedekid", out var yY) && yY.ValueKind == JsonValueKind.String)
-                            assignedYedekId = yY.GetString() ?? "";
+                        if (root.TryGetProperty("yedekid", out var yElem) && yElem.ValueKind == JsonValueKind.String)
+                            assignedYedekId = yElem.GetString() ?? "";
 
                         if (root.TryGetProperty("token", out var tokenElem) && tokenElem.ValueKind == JsonValueKind.String)
                         {
