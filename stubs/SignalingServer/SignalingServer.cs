@@ -1,5 +1,5 @@
 // STAND-IN: a small replacement for the project's signaling web server, which is not part of
-// this project and can't be had. It serves what SignalingClient (005) calls under {base}/:
+// this project and can't be had. It serves what SignalingClient (IxraLix.Network) calls under {base}/:
 // register.php, heartbeat.php, resolve.php, log_transfer.php and log_connection.php, keeping
 // the devices in memory. Written from the fields that SignalingClient sends and reads.
 using System.Collections.Concurrent;
